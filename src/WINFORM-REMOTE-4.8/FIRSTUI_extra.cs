@@ -237,12 +237,9 @@ namespace Support_Desktop
             netStream = tcpClient.GetStream();
 
             string cleanLocalKey = GetLicenseStringForServer();
-            string safeName = string.IsNullOrEmpty(Properties.Settings.Default.AdvisorName) ? "Asesor" : Properties.Settings.Default.AdvisorName.Replace("|", "");
-            string safeExt = string.IsNullOrEmpty(Properties.Settings.Default.AdvisorExtension) ? "000" : Properties.Settings.Default.AdvisorExtension.Replace("|", "");
-            string photoHex = "default";
+            string[] profile = GetProfileValues();
+            string safeName = profile[0], safeExt = profile[1], photoHex = profile[2];
             string safeMachineKey = GetHardwareIdentifier().Replace("|", "").Replace("~", "");
-
-            try { if (File.Exists(Properties.Settings.Default.AdvisorPhotoPath)) { using (Image img = Image.FromFile(Properties.Settings.Default.AdvisorPhotoPath)) { using (Bitmap b = new Bitmap(img, new Size(64, 64))) { using (MemoryStream ms = new MemoryStream()) { b.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg); photoHex = Convert.ToBase64String(ms.ToArray()); } } } } } catch { photoHex = "default"; }
 
             SendLineOverStream(netStream, "REGISTER|" + publicId + "|" + cleanLocalKey + "|" + safeName + "|" + safeExt + "|" + photoHex + "|" + safeMachineKey);
 
@@ -420,7 +417,7 @@ namespace Support_Desktop
                             SendProfileData();
                             receiveThread = new Thread(ReceiveLoop); receiveThread.IsBackground = true; receiveThread.Start(); 
                             StartPingThread();
-                            this.BeginInvoke(new Action(() => { if (StartScreenremoteSkip.Checked) { StartSharing(); StartSendScreen(); } }));
+                            this.BeginInvoke(new Action(() => { if (StartScreenremoteSkip.Checked) { StartSharing(); } }));
                         } else {
                             failedPasswordAttempts++; // Incrementa contador
                             SendLineOverStream(s, "AUTH_FAIL");
