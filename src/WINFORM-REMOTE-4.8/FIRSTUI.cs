@@ -162,7 +162,7 @@ namespace Support_Desktop
                 try { netStream?.Close(); tcpClient?.Close(); tcpListener?.Stop(); } catch { }
                 netStream = null; tcpClient = null; tcpListener = null;
             }
-            this.Invoke(new Action(() =>
+            this.BeginInvoke(new Action(() =>
             {
                 if (screenSharing) StopSharing();
                 StopSessionTimer();
