@@ -31,6 +31,7 @@ namespace SupportDesktop.Tests
             thread.Start();
             ready.WaitOne();
             ui = context;
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => Ui(Application.ExitThread);
         }
 
         protected static int FreePort()

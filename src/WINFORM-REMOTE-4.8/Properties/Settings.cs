@@ -15,7 +15,7 @@ namespace Support_Desktop.Properties
         [UserScopedSetting, DefaultSettingValue("")]
         public string AdvisorPhotoPath { get { return (string)this["AdvisorPhotoPath"]; } set { this["AdvisorPhotoPath"] = value; } }
 
-        [UserScopedSetting, DefaultSettingValue("40")]
+        [UserScopedSetting, DefaultSettingValue("100")]
         public int VideoFPSDelay { get { return (int)this["VideoFPSDelay"]; } set { this["VideoFPSDelay"] = value; } }
 
         [UserScopedSetting, DefaultSettingValue("localhost")]
