@@ -162,6 +162,7 @@ namespace Support_Desktop
                 try { netStream?.Close(); tcpClient?.Close(); tcpListener?.Stop(); } catch { }
                 netStream = null; tcpClient = null; tcpListener = null;
             }
+            if (!this.IsHandleCreated) return;
             this.BeginInvoke(new Action(() =>
             {
                 if (screenSharing) StopSharing();
