@@ -13,6 +13,8 @@ namespace SupportDesktop.Tests
             Assert.Matches(@"^\d{3} \d{3} \d{3}$", Text(f, "IDlabelTxt"));
             Assert.Matches(@"^[A-Za-z0-9]{3} [A-Za-z0-9]{3}$", Text(f, "PassLabelTXT"));
             Assert.Contains("ID: " + Text(f, "IDlabelTxt"), Log(f));
+            Thread.Sleep(6000);
+            Assert.Equal(1, Count(Log(f), "ID: "));
         }
 
         [Fact]
