@@ -67,12 +67,13 @@ namespace SupportDesktop.Tests
             return f;
         }
 
-        protected static (FIRSTUI host, FIRSTUI advisor) Connect(bool autoDesktop = false, bool relay = true)
+        protected static (FIRSTUI host, FIRSTUI advisor) Connect(bool autoDesktop = false, bool relay = true, bool shareFirst = false)
         {
             if (!relay) Settings.RelayPort = FreePort();
             FIRSTUI host, advisor;
             try { host = Open(); advisor = Open(); } finally { Settings.RelayPort = RelayPort; }
             Ui(() => Get<CheckBox>(host, "StartScreenremoteSkip").Checked = autoDesktop);
+            if (shareFirst) Ui(() => Get<Button>(host, "StartRemoteDESK").PerformClick());
             advisor.AutoConnect(relay ? Id(host) : "127.0.0.1:" + Id(host).Split(':')[1], Pass(host));
             WaitFor(() => Connected(host) && Connected(advisor) && Log(host).Contains("Asesor: "), "sesión");
             return (host, advisor);

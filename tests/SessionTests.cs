@@ -78,9 +78,9 @@ namespace SupportDesktop.Tests
         [Fact]
         public void CheckedBoxStartsSharingOnConnectByIdAndByIpPort()
         {
-            foreach (bool relay in new[] { true, false })
+            foreach (var (relay, shareFirst) in new[] { (true, false), (false, false), (true, true) })
             {
-                var (host, advisor) = Connect(autoDesktop: true, relay: relay);
+                var (host, advisor) = Connect(autoDesktop: true, relay: relay, shareFirst: shareFirst);
                 WaitFor(() => Frame(advisor) != null, "visor con imagen");
                 Thread.Sleep(1000);
                 Image frame = Frame(advisor);
@@ -155,18 +155,23 @@ namespace SupportDesktop.Tests
         }
 
         [Fact]
-        public void AMissingFileIsSkippedAndARefusedOneIsLogged()
+        public void AMissingFileIsSkippedAndARefusedOneIsLoggedAndTargetsStayInDownloads()
         {
             var (host, advisor) = Connect();
-            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            string downloads = Directory.CreateDirectory(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), "Downloads")).FullName;
+            string dir = Directory.CreateDirectory(Path.Combine(downloads, Path.GetRandomFileName())).FullName;
             string target = Directory.CreateDirectory(Path.Combine(dir, "destino")).FullName;
             File.WriteAllText(Path.Combine(dir, "bloqueado.txt"), "x");
             Directory.CreateDirectory(Path.Combine(target, "bloqueado.txt"));
             File.WriteAllText(Path.Combine(dir, "bien.txt"), "bien");
             Ui(() => { foreach (string name in new[] { "no-existe.txt", "bloqueado.txt", "bien.txt" }) advisor.StartFileTransferRequest(Path.Combine(dir, name), target); });
-            WaitFor(() => Log(host).Contains("Recibido. Guardado en: " + Path.Combine(target, "bien.txt")), "el archivo siguiente");
+            string outside = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            Ui(() => advisor.StartFileTransferRequest(Path.Combine(dir, "bien.txt"), outside));
+            WaitFor(() => Log(host).Contains("Recibido. Guardado en: " + Path.Combine(downloads, "bien.txt")), "el archivo de fuera");
+            Assert.Contains("Recibido. Guardado en: " + Path.Combine(target, "bien.txt"), Log(host));
             Assert.Contains("no pudo recibir: bloqueado.txt", Log(advisor));
             Assert.Equal("bien", File.ReadAllText(Path.Combine(target, "bien.txt")));
+            Assert.Empty(Directory.GetFiles(outside));
         }
     }
 }

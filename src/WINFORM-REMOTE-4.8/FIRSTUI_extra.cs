@@ -610,7 +610,7 @@ namespace Support_Desktop
         }
 
         private void StartSharing() {
-            if (screenSharing) return;
+            if (screenSharing && screenSenderThread != null && screenSenderThread.IsAlive) return;
             screenSharing = true;
 
             if (screenSenderThread != null && screenSenderThread.IsAlive) {
@@ -772,7 +772,8 @@ namespace Support_Desktop
                             downloadsPath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
                         }
 
-                        if (!string.IsNullOrEmpty(specificPath) && Directory.Exists(specificPath))
+                        if (!string.IsNullOrEmpty(specificPath) && Directory.Exists(specificPath)
+                            && (Path.GetFullPath(specificPath) + Path.DirectorySeparatorChar).StartsWith(Path.GetFullPath(downloadsPath) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                         {
                             downloadsPath = specificPath;
                         }
