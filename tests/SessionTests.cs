@@ -18,6 +18,8 @@ namespace SupportDesktop.Tests
             f.GetType().GetMethod("txtChat_KeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, new object[] { null, new KeyEventArgs(Keys.Enter) });
         });
 
+        private static string Downloads() => Directory.CreateDirectory(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), "Downloads")).FullName;
+
         [Fact]
         public void ChatLinesReachThePeerWithTheSenderRole()
         {
@@ -139,7 +141,7 @@ namespace SupportDesktop.Tests
         public void TwoFilesArriveOneAfterTheOtherInDownloads()
         {
             var (host, advisor) = Connect();
-            string downloads = Directory.CreateDirectory(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), "Downloads")).FullName;
+            string downloads = Downloads();
             string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
             string big = Path.Combine(dir, Path.GetRandomFileName()), small = Path.Combine(dir, Path.GetRandomFileName() + ".txt");
             byte[] bytes = new byte[300000];
@@ -158,7 +160,7 @@ namespace SupportDesktop.Tests
         public void AMissingFileIsSkippedAndARefusedOneIsLoggedAndTargetsStayInDownloads()
         {
             var (host, advisor) = Connect();
-            string downloads = Directory.CreateDirectory(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), "Downloads")).FullName;
+            string downloads = Downloads();
             string dir = Directory.CreateDirectory(Path.Combine(downloads, Path.GetRandomFileName())).FullName;
             string target = Directory.CreateDirectory(Path.Combine(dir, "destino")).FullName;
             File.WriteAllText(Path.Combine(dir, "bloqueado.txt"), "x");
