@@ -32,7 +32,7 @@ namespace Support_Desktop
         private readonly Random rnd = new Random();
         private int currentFpsDelay, currentAdaptiveFpsDelay, globalQuality = 60, currentAdaptiveQuality;
         private SharingNotifyForm notificationIndicator;
-        private Form remoteViewer;
+        private RemoteViewer remoteViewer;
         private ChatNotifyForm chatNotification;
         private FileProgressForm progressForm;
         private readonly Queue<Tuple<string, string>> fileTransferQueue = new Queue<Tuple<string, string>>();

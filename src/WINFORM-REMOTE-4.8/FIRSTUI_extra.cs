@@ -665,8 +665,7 @@ namespace Support_Desktop
                         if (int.TryParse(line.Substring(6), out len) && len > 0 && len < 5000000) { 
                             byte[] data = ReadExactOptimized(currentStream, len); 
                             if (data != null && remoteViewer != null && !remoteViewer.IsDisposed) {
-                                RemoteViewer viewer = remoteViewer as RemoteViewer;
-                                if (viewer != null) viewer.UpdateImage(data); 
+                                remoteViewer.UpdateImage(data); 
                             }
                         } 
                     }
