@@ -243,7 +243,7 @@ namespace Support_Desktop
             string safeExt = string.IsNullOrEmpty(Properties.Settings.Default.AdvisorExtension) ? "000" : Properties.Settings.Default.AdvisorExtension.Replace("|", "");
             string photoHex = "default";
 
-            try { if (File.Exists(Properties.Settings.Default.AdvisorPhotoPath)) { using (Image img = Image.FromFile(Properties.Settings.Default.AdvisorPhotoPath)) { using (Bitmap b = new Bitmap(img, new Size(64, 64))) { using (MemoryStream ms = new MemoryStream()) { b.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg); photoHex = Convert.ToBase64String(ms.ToArray()); } } } } } catch { photoHex = "default"; }
+            try { if (File.Exists(Properties.Settings.Default.AdvisorPhotoPath)) { using (Image img = Image.FromFile(Properties.Settings.Default.AdvisorPhotoPath)) { using (Bitmap b = new Bitmap(img, new Size(64, 64))) { using (MemoryStream ms = new MemoryStream()) { b.Save(ms, ImageFormat.Jpeg); photoHex = Convert.ToBase64String(ms.ToArray()); } } } } } catch { photoHex = "default"; }
             return new[] { safeName, safeExt, photoHex };
         }
 

@@ -379,7 +379,7 @@ namespace Support_Desktop
             string ipDisplay = GetPhysicalIPAdress();
             try {
                 var discoverer = new NatDiscoverer();
-                var device = await discoverer.DiscoverDeviceAsync(PortMapper.Upnp, new System.Threading.CancellationTokenSource(RELAY_PORT));
+                var device = await discoverer.DiscoverDeviceAsync(PortMapper.Upnp, new CancellationTokenSource(RELAY_PORT));
                 var extIp = await device.GetExternalIPAsync();
                 await device.CreatePortMapAsync(new Mapping(Protocol.Tcp, port, port, "SupportApp"));
                 ipDisplay = extIp.ToString();
@@ -522,7 +522,7 @@ namespace Support_Desktop
                     }
                 }
 
-                System.Threading.Thread.Sleep(1000); 
+                Thread.Sleep(1000); 
 
                 string cleanExtPass = password.Trim();
                 SendLineOverStream(netStream, "AUTH|" + cleanExtPass);
