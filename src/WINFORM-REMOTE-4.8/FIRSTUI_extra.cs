@@ -592,23 +592,6 @@ namespace Support_Desktop
             }
         }
 
-        private void StartSendScreen()
-        {
-            if (isInitiator && connected) {
-                SendLineOverStream(netStream, "CMD|openDesktopRequest|");
-                AppendToChat("[System]", "Solicitando escritorio...", false);
-            }
-            else if (!isInitiator && connected) {
-                if (!screenSharing) StartSharing();
-                else StopSharing();
-            }
-            else {
-                if (!listenerRunning) StartServerRandomPort();
-                if (!screenSharing) { screenSharing = true; StartRemoteDESK.Text = "Detener Pantalla"; }
-                else { screenSharing = false; StartRemoteDESK.Text = "Compartir Pantalla"; }
-            }
-        }
-
         private void StartSharing() {
             if (screenSharing && screenSenderThread != null && screenSenderThread.IsAlive) return;
             screenSharing = true;
