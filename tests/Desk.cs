@@ -72,7 +72,7 @@ namespace SupportDesktop.Tests
             if (!relay) Settings.RelayPort = FreePort();
             FIRSTUI host, advisor;
             try { host = Open(); advisor = Open(); } finally { Settings.RelayPort = RelayPort; }
-            Ui(() => Get<CheckBox>(host, "StartScreenremoteSkip").Checked = autoDesktop);
+            Ui(() => Get<CheckBox>(host, "StartDesktopOnConnect").Checked = autoDesktop);
             if (shareFirst) Ui(() => Get<Button>(host, "StartRemoteDESK").PerformClick());
             advisor.AutoConnect(relay ? Id(host) : "127.0.0.1:" + Id(host).Split(':')[1], Pass(host));
             WaitFor(() => Connected(host) && Connected(advisor) && Log(host).Contains("Asesor: "), "sesión");

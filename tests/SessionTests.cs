@@ -55,7 +55,7 @@ namespace SupportDesktop.Tests
             WaitFor(() => Log(host).Contains("Asesor: Ana - Ext. 123"), "perfil");
             Color center = Ui(() =>
             {
-                Panel panel = Get<Panel>(host, "panel10");
+                Panel panel = Get<Panel>(host, "panelAdvisorPhoto");
                 using (Bitmap shot = new Bitmap(panel.Width, panel.Height))
                 {
                     panel.DrawToBitmap(shot, new Rectangle(Point.Empty, panel.Size));

@@ -256,7 +256,7 @@ namespace Support_Desktop
             this.BeginInvoke(new Action(() =>
             {
                 pictureBoxAdvisor.Image = photo;
-                panel10.Invalidate();
+                panelAdvisorPhoto.Invalidate();
                 AppendToChat("[System]", (soyAsesor ? "Cliente: " : "Asesor: ") + p[1] + " - Ext. " + p[2], false);
             }));
         }

@@ -112,29 +112,29 @@ namespace Support_Desktop
             }
         }
 
-        private void panel10_Paint(object sender, PaintEventArgs e)
+        private void panelAdvisorPhoto_Paint(object sender, PaintEventArgs e)
         {
             if (pictureBoxAdvisor != null && pictureBoxAdvisor.Image != null)
             {
                 Image img = pictureBoxAdvisor.Image;
-                float panelRatio = (float)panel10.Width / panel10.Height;
+                float panelRatio = (float)panelAdvisorPhoto.Width / panelAdvisorPhoto.Height;
                 float imgRatio = (float)img.Width / img.Height;
 
                 int drawWidth, drawHeight, x, y;
 
                 if (panelRatio > imgRatio)
                 {
-                    drawHeight = panel10.Height;
-                    drawWidth = (int)(panel10.Height * imgRatio);
+                    drawHeight = panelAdvisorPhoto.Height;
+                    drawWidth = (int)(panelAdvisorPhoto.Height * imgRatio);
                     y = 0;
-                    x = (panel10.Width - drawWidth) / 2;
+                    x = (panelAdvisorPhoto.Width - drawWidth) / 2;
                 }
                 else
                 {
-                    drawWidth = panel10.Width;
-                    drawHeight = (int)(panel10.Width / imgRatio);
+                    drawWidth = panelAdvisorPhoto.Width;
+                    drawHeight = (int)(panelAdvisorPhoto.Width / imgRatio);
                     x = 0;
-                    y = (panel10.Height - drawHeight) / 2;
+                    y = (panelAdvisorPhoto.Height - drawHeight) / 2;
                 }
 
                 e.Graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
@@ -336,7 +336,7 @@ namespace Support_Desktop
                             StartPingThread(); 
 
                             this.BeginInvoke(new Action(() => {
-                                if (StartScreenremoteSkip.Checked)
+                                if (StartDesktopOnConnect.Checked)
                                 {
                                     StartSharing(); 
                                 }
@@ -417,7 +417,7 @@ namespace Support_Desktop
                             SendProfileData();
                             receiveThread = new Thread(ReceiveLoop); receiveThread.IsBackground = true; receiveThread.Start(); 
                             StartPingThread();
-                            this.BeginInvoke(new Action(() => { if (StartScreenremoteSkip.Checked) { StartSharing(); } }));
+                            this.BeginInvoke(new Action(() => { if (StartDesktopOnConnect.Checked) { StartSharing(); } }));
                         } else {
                             failedPasswordAttempts++; // Incrementa contador
                             SendLineOverStream(s, "AUTH_FAIL");
@@ -552,7 +552,7 @@ namespace Support_Desktop
                     StartPingThread(); 
 
                     this.BeginInvoke(new Action(() => {
-                        if (StartScreenremoteSkip.Checked)
+                        if (StartDesktopOnConnect.Checked)
                         {
                             SendLineOverStream(netStream, "CMD|openDesktopRequest|");
                             AppendToChat("[System]", "Solicitando escritorio automáticamente...", false);
